@@ -1138,7 +1138,6 @@ class BeamBolting
         internal void CreateCopyForPoly(PolyBeamBoltUnifier b, Point pCross, Point dist, List<Part> op, ref List<BoltSet> nB)
         {
             BoltSet a = new BoltSet(this, true);
-            a.IsExisting = IsExisting;
             a.Positions.Add(pCross);
 
             Vector segn = Geo.GetVectorLineSegment(this.points_lines.First()).GetNormal();

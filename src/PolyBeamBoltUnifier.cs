@@ -281,7 +281,7 @@ internal class PolyBeamBoltUnifier
             }
             else
             {
-                newHoleGroup.HasBolt = false;
+                newHoleGroup.HasBolt = true;
                 newHoleGroup.HasWasher1 = false;
                 newHoleGroup.HasWasher2 = false;
                 newHoleGroup.HasWasher3 = true;
