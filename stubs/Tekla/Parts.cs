@@ -47,7 +47,8 @@ namespace Tekla.Structures.Model
 
         public CoordinateSystem GetCoordinateSystem()
         {
-            return TransformationPlane.Convert(Frame(CenterLine[0], CenterLine[1]), WorkPlaneHandler.Plane.ToLocal);
+            var centerLine = CenterLine;
+            return TransformationPlane.Convert(Frame(centerLine[0], centerLine[1]), WorkPlaneHandler.Plane.ToLocal);
         }
 
         public ArrayList GetCenterLine(bool withCutsFittings)
@@ -62,13 +63,14 @@ namespace Tekla.Structures.Model
             var height = sizes[0];
             var width = sizes.Count > 1 ? sizes[1] : height;
             var solid = new Solid();
-            for (var segment = 1; segment < CenterLine.Count; segment++)
+            var centerLine = CenterLine;
+            for (var segment = 1; segment < centerLine.Count; segment++)
             {
-                var frame = Frame(CenterLine[segment - 1], CenterLine[segment]);
+                var frame = Frame(centerLine[segment - 1], centerLine[segment]);
                 var axisZ = frame.AxisX.Cross(frame.AxisY);
                 // Corner c: bit 0 picks the segment's end, bit 1 the side along Y, bit 2 the side along Z.
                 var corners = Enumerable.Range(0, 8).Select(c => WorkPlaneHandler.Plane.ToLocal(
-                    CenterLine[segment - 1 + (c & 1)] + frame.AxisY * ((c & 2) == 0 ? -height / 2 : height / 2)
+                    centerLine[segment - 1 + (c & 1)] + frame.AxisY * ((c & 2) == 0 ? -height / 2 : height / 2)
                                                       + axisZ * ((c & 4) == 0 ? -width / 2 : width / 2))).ToList();
                 // A face keeps one bit fixed; its corners run round the other two.
                 for (var bit = 0; bit < 3; bit++)
