@@ -99,10 +99,10 @@ class BeamBolting
             bool ex = Compare3Dpoints(points[j], points[ndx], tolerance);
             if (ex)
             {
-                // The removed point is the nearest neighbour, not points[j]. The extra decrement
-                // keeps j from running past the end after the list has shrunk.
+                // The removed point is the nearest neighbour, not points[j]. Only a removal below j
+                // shifts points[j] down, and then the extra decrement skips it.
                 points.RemoveAt(ndx);
-                j--;
+                if (ndx < j) j--;
             }
             j--;
         }
