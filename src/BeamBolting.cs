@@ -15,26 +15,26 @@ using cs_net_lib.Extensions;
 /// </summary>
 class BeamBolting
 {
-    private UnifySettings md;
-    private List<List<Point>> points;
+    private UnifySettings settings;
+    private List<List<Point>> facePoints;
     private List<BoltSet> bolts;
     private Beam bm;
-    private List<Point> points_plane;
+    private List<Point> uniqueFacePoints;
     //
     // помощь
     //
-    private static Label progress;
-    private static CSLocalization csl;
+    private static Label statusLabel;
+    private static CSLocalization localization;
     private static Model model;
     public static Label StatusLabel
     {
-        get { return BeamBolting.progress; }
-        set { BeamBolting.progress = value; }
+        get { return BeamBolting.statusLabel; }
+        set { BeamBolting.statusLabel = value; }
     }
     public static CSLocalization Localization
     {
-        get { return BeamBolting.csl; }
-        set { BeamBolting.csl = value; }
+        get { return BeamBolting.localization; }
+        set { BeamBolting.localization = value; }
     }
     public static Model CurrentModel
     {
@@ -44,10 +44,10 @@ class BeamBolting
     //
     // конструкторы
     //
-    public BeamBolting(Beam b, UnifySettings e)
+    public BeamBolting(Beam beam, UnifySettings settings)
     {
-        bm = b;
-        md = e;
+        bm = beam;
+        this.settings = settings;
         //
         // приведение координат
         //
@@ -63,14 +63,14 @@ class BeamBolting
         //
         // получим координаты
         //
-        points = cs_net_lib.Intersect.GetPartFacesPoints(bm, Solid.SolidCreationTypeEnum.FITTED);
-        points_plane = new List<Point>();
-        points.ForEach(x => AddPolygonPoints(x));
+        facePoints = cs_net_lib.Intersect.GetPartFacesPoints(bm, Solid.SolidCreationTypeEnum.FITTED);
+        uniqueFacePoints = new List<Point>();
+        facePoints.ForEach(x => AddPolygonPoints(x));
         //
         // получим отверстия
         //
         bolts = new List<BoltSet>();
-        ModelObjectEnumerator moe = b.GetBolts();
+        ModelObjectEnumerator moe = bm.GetBolts();
         while (moe.MoveNext())
         if ((moe.Current as BoltGroup)!=null)
         {
@@ -142,15 +142,15 @@ class BeamBolting
     /// when CompareGeometry is set, hole geometry. Matching is checked only against a group's first
     /// member, so it is not transitive. With fewer than two beams, no groups are returned.
     /// </summary>
-    public static List<List<BeamBolting>> GroupConnectableBeams(List<BeamBolting> boh)
+    public static List<List<BeamBolting>> GroupConnectableBeams(List<BeamBolting> beams)
     {
         List<List<BeamBolting>> groups = new List<List<BeamBolting>>();
 
         int count = 0;
-        if (boh.Count > 1)
+        if (beams.Count > 1)
         {
-            boh.First().md.SetTotalSteps(boh.Count);
-            foreach (BeamBolting k in boh)
+            beams.First().settings.SetTotalSteps(beams.Count);
+            foreach (BeamBolting k in beams)
             {
                 bool added = false;
                 for (int m = 0; m < groups.Count && !added; m++)
@@ -168,8 +168,8 @@ class BeamBolting
                 }
 
                 count++;
-                k.md.AdvanceProgress();
-                string mess = count.ToString()+" from "+boh.Count.ToString();
+                k.settings.AdvanceProgress();
+                string mess = count.ToString()+" from "+beams.Count.ToString();
                 SetLabelTextSafe(StatusLabel,mess);
             }
         }
@@ -203,7 +203,7 @@ class BeamBolting
                     catch { }
                 }
                 count++;
-                m[cm].md.AdvanceProgress();
+                m[cm].settings.AdvanceProgress();
                 mess = count.ToString() + " from " + n.ToString();
                 SetLabelTextSafe(StatusLabel, mess);
             }
@@ -214,7 +214,7 @@ class BeamBolting
 
         // Only the first group's settings are used for the final report. A non-empty groups list
         // is guaranteed by the early return at the top.
-        groups.First().First().md.ReportCurrentProgress();
+        groups.First().First().settings.ReportCurrentProgress();
     }
     public void SelectAllBolts()
     {
@@ -231,7 +231,7 @@ class BeamBolting
             {
                 xx.SetInsertionInObject(_propertyForHoles);
                 processed++;
-                xx.md.AdvanceProgress();
+                xx.settings.AdvanceProgress();
                 string tic = processed.ToString() + " from " + i.ToString();
                 SetLabelTextSafe(StatusLabel, tic);
             }
@@ -247,12 +247,12 @@ class BeamBolting
         {
             _pr.Invoke(new MethodInvoker(delegate()
             {
-                _pr.Text = BeamBolting.csl.GetText(_text);
+                _pr.Text = BeamBolting.localization.GetText(_text);
                 _pr.Visible = true;
             }));
             return;
         }
-        _pr.Text = BeamBolting.csl.GetText(_text);
+        _pr.Text = BeamBolting.localization.GetText(_text);
         _pr.Visible = true;
     }
     /// <summary>
@@ -260,12 +260,12 @@ class BeamBolting
     /// returns an empty string. Each check runs only if the earlier ones passed, so at most one
     /// reason line is filled and the others remain empty lines.
     /// </summary>
-    internal static string ValidateBeamGroups(List<List<BeamBolting>> boh)
+    internal static string ValidateBeamGroups(List<List<BeamBolting>> groups)
     {
         string conclusion = string.Empty;
-        if (boh.Count != 2) return conclusion;
-        BeamBolting bh_a = boh[0].First();
-        BeamBolting bh_b = boh[1].First();
+        if (groups.Count != 2) return conclusion;
+        BeamBolting bh_a = groups[0].First();
+        BeamBolting bh_b = groups[1].First();
         string profile_conclusion = string.Empty;
         string parallel_conclusion = string.Empty;
         string exist_conclusion = string.Empty;
@@ -278,21 +278,21 @@ class BeamBolting
             // Lengths are compared after rounding the difference to 2 decimals. For example,
             // 6000.004 against 6000.000 rounds to 0.00, which passes with any non-negative
             // MergeDistance.
-            if(!Compare.LE(Math.Round(Math.Abs(dcl1 - dcl2),2),bh_a.md.MergeDistance))
+            if(!Compare.LE(Math.Round(Math.Abs(dcl1 - dcl2),2),bh_a.settings.MergeDistance))
             {
-                parallel_conclusion = csl.GetText("intersect rough");
+                parallel_conclusion = localization.GetText("intersect rough");
             }else
             {
                 if (!compareBoltsOCC(bh_a, bh_b))
                 {
-                    exist_conclusion = csl.GetText("maybe, no holes");
+                    exist_conclusion = localization.GetText("maybe, no holes");
                 }
             }
         }else
         {
-            profile_conclusion = csl.GetText("different profilles");
+            profile_conclusion = localization.GetText("different profilles");
         }
-        conclusion = csl.GetText("Please, verify") + "\n" + profile_conclusion + "\n" + parallel_conclusion + "\n" + exist_conclusion + "\n" + csl.GetText("Check these rebars:"); 
+        conclusion = localization.GetText("Please, verify") + "\n" + profile_conclusion + "\n" + parallel_conclusion + "\n" + exist_conclusion + "\n" + localization.GetText("Check these rebars:"); 
         return conclusion;
     }
     //
@@ -442,13 +442,13 @@ class BeamBolting
     private static bool compareBoltsOCC(BeamBolting a, BeamBolting b)
     {
         bool result = false;
-        if (a.points.Count != b.points.Count) return result;
-        if (a.points_plane.Count != b.points_plane.Count) return result;
+        if (a.facePoints.Count != b.facePoints.Count) return result;
+        if (a.uniqueFacePoints.Count != b.uniqueFacePoints.Count) return result;
 
-        int n = a.points_plane.Count;
-        List<Point> all = new List<Point>(a.points_plane);
-        all.AddRange(b.points_plane);
-        if (RemoveDuplicatePoints(all, a.md.MergeDistance) == n) result = true;
+        int n = a.uniqueFacePoints.Count;
+        List<Point> all = new List<Point>(a.uniqueFacePoints);
+        all.AddRange(b.uniqueFacePoints);
+        if (RemoveDuplicatePoints(all, a.settings.MergeDistance) == n) result = true;
 
         return result;
     }
@@ -465,10 +465,10 @@ class BeamBolting
             List<Point> cl2 = bh.bm.GetCenterLine(true).ToPointList();
             double dcl1 = Geo.GetDistanceBeetveenTwoPoints3D(cl1[0], cl1[1]);
             double dcl2 = Geo.GetDistanceBeetveenTwoPoints3D(cl2[0], cl2[1]);
-            if (Compare.LE(Math.Round(Math.Abs(dcl1 - dcl2), 2), md.MergeDistance))
+            if (Compare.LE(Math.Round(Math.Abs(dcl1 - dcl2), 2), settings.MergeDistance))
             {
                 length = true;
-                if (md.CompareGeometry)
+                if (settings.CompareGeometry)
                 geometry = compareBoltsOCC(this, bh); else
                 geometry = true;
             }
@@ -555,9 +555,9 @@ class BeamBolting
         // Deduplication runs on _bh even when this beam had no bolts.
         RemoveBoltForSpaceBetweenParts(_bh);
 
-        if (_bh.md.Mode == 1)
+        if (_bh.settings.Mode == 1)
         {
-            if (Compare.NZ(_bh.md.Tolerance))
+            if (Compare.NZ(_bh.settings.Tolerance))
             {
                 SplitBolts(_bh);
                 CreateIntermediateBolt(_bh);
@@ -585,7 +585,7 @@ class BeamBolting
             }
 
             // UseFixedOffsets produces a hole only, with no bolt, washer or nut.
-            if (md.UseFixedOffsets)
+            if (settings.UseFixedOffsets)
             {
                 //not a bolt
                 b.HasBolt = false;
@@ -669,7 +669,7 @@ class BeamBolting
             for(int j=i-1; j > -1; j--)
             {
                 // Mode 2 also counts positions within Tolerance as an overlap.
-                bool conclusion = _bh.bolts[i].OverlapsWith(_bh.bolts[j],_bh.md.Tolerance,(_bh.md.Mode == 2 ? true: false));
+                bool conclusion = _bh.bolts[i].OverlapsWith(_bh.bolts[j],_bh.settings.Tolerance,(_bh.settings.Mode == 2 ? true: false));
                 if(conclusion)
                 {
                     List<Part> iParts = GetPartsOtherEnd(_bh.bolts[i]);
@@ -714,7 +714,7 @@ class BeamBolting
                 bool found = false;
                 for (int j = i + 1; j < _bh.bolts.Count && !found; j++)
                 {
-                    bool conclusion = _bh.bolts[i].SharesPointWith(_bh.bolts[j], _bh.md.Tolerance);
+                    bool conclusion = _bh.bolts[i].SharesPointWith(_bh.bolts[j], _bh.settings.Tolerance);
                     if (conclusion)
                     {
                         found = true;
@@ -781,7 +781,7 @@ class BeamBolting
     /// </summary>
     private void AddPolygonPoint(Point _p)
     {
-        if (!points_plane.Contains(_p)) points_plane.Add(_p);
+        if (!uniqueFacePoints.Contains(_p)) uniqueFacePoints.Add(_p);
     }
     //
     // функции микро класса
@@ -978,7 +978,7 @@ class BeamBolting
             a.hole.Position.PlaneOffset = 0;
             a.hole.Position.RotationOffset = hole_bgv.Position.RotationOffset;
 
-            if (b.md.UseFixedOffsets)
+            if (b.settings.UseFixedOffsets)
             {
                 //not a bolt
                 a.hole.Bolt = false;
@@ -1266,7 +1266,7 @@ class BeamBolting
             a.hole.Position.PlaneOffset = 0;
             a.hole.Position.RotationOffset = hole_bgv.Position.RotationOffset;
 
-            if (b.md.UseFixedOffsets)
+            if (b.settings.UseFixedOffsets)
             {
                 //not a bolt
                 a.hole.Bolt = false;
