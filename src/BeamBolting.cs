@@ -155,7 +155,7 @@ class BeamBolting
                 bool added = false;
                 for (int m = 0; m < groups.Count && !added; m++)
                 {
-                    if (k.CompareTwoTables(groups[m].First()))
+                    if (k.IsSimilarTo(groups[m].First()))
                     {
                         groups[m].Add(k);
                         added = true;
@@ -283,7 +283,7 @@ class BeamBolting
                 parallel_conclusion = localization.GetText("intersect rough");
             }else
             {
-                if (!compareBoltsOCC(bh_a, bh_b))
+                if (!HaveSameGeometry(bh_a, bh_b))
                 {
                     exist_conclusion = localization.GetText("maybe, no holes");
                 }
@@ -439,7 +439,7 @@ class BeamBolting
     /// Two beams match when their combined face points reduce back to one beam's count. This means
     /// every point has a partner within MergeDistance. Face and point counts must be equal first.
     /// </summary>
-    private static bool compareBoltsOCC(BeamBolting a, BeamBolting b)
+    private static bool HaveSameGeometry(BeamBolting a, BeamBolting b)
     {
         bool result = false;
         if (a.facePoints.Count != b.facePoints.Count) return result;
@@ -452,7 +452,7 @@ class BeamBolting
 
         return result;
     }
-    private bool CompareTwoTables(BeamBolting bh)
+    private bool IsSimilarTo(BeamBolting bh)
     {
         bool profile = false;
         bool length = false;
@@ -469,7 +469,7 @@ class BeamBolting
             {
                 length = true;
                 if (settings.CompareGeometry)
-                geometry = compareBoltsOCC(this, bh); else
+                geometry = HaveSameGeometry(this, bh); else
                 geometry = true;
             }
         }
@@ -481,7 +481,7 @@ class BeamBolting
     /// Merges two bolts into one at the midpoint of their first positions, with the direction taken
     /// from a and the parts from both.
     /// </summary>
-    private BoltSet CreateNewBolt(BeamBolting _bh, BoltSet a, BoltSet b)
+    private BoltSet MergeBoltSets(BeamBolting _bh, BoltSet a, BoltSet b)
     {
         List<BoltSet> newB = new List<BoltSet>();
         List<Part> op = MergeBoltParts(a, b);
@@ -490,7 +490,7 @@ class BeamBolting
         a.CreateCopyForBeam(_bh, pCommon, pDist, op, ref newB);
         return newB[0];
     }
-    private bool IsHoleInTheProject(Point p, List<Point> list)
+    private bool ContainsPoint(Point p, List<Point> list)
     {
         bool found = false;
         for (int i = 0; i < list.Count && !found; i++)
@@ -506,15 +506,15 @@ class BeamBolting
     /// </summary>
     private void UniteHoles(BeamBolting _bh)
     {
-        SwapBolts(_bh);
-        _bh.SwapBolts(this);
+        TransferBoltsTo(_bh);
+        _bh.TransferBoltsTo(this);
     }
     /// <summary>
     /// Copies this beam's missing holes onto _bh and then cleans up _bh. In Mode 1 with a non-zero
     /// Tolerance, groups are also split into single bolts and nearby pairs are merged. The split
     /// must come first, because merging works per bolt.
     /// </summary>
-    private void SwapBolts(BeamBolting _bh)
+    private void TransferBoltsTo(BeamBolting _bh)
     {
         if (bolts.Count != 0)
         {
@@ -522,7 +522,7 @@ class BeamBolting
             {
                 // When the target has no bolts, whole groups are cloned instead of copying hole by
                 // hole.
-                UniteFaces(_bh);
+                CopyBoltSets(_bh);
             }
             else
             {
@@ -542,7 +542,7 @@ class BeamBolting
                         Point dist = GetBoltDirection(_new);
                         foreach (Point p in _new.Positions)
                         {
-                            if (!IsHoleInTheProject(p, bInt))
+                            if (!ContainsPoint(p, bInt))
                             {
                                 _new.CreateBoltForBeam(p, _bh, dist);
                             }
@@ -553,18 +553,18 @@ class BeamBolting
         }
 
         // Deduplication runs on _bh even when this beam had no bolts.
-        RemoveBoltForSpaceBetweenParts(_bh);
+        RemoveOverlappingBolts(_bh);
 
         if (_bh.settings.Mode == 1)
         {
             if (Compare.NZ(_bh.settings.Tolerance))
             {
                 SplitBolts(_bh);
-                CreateIntermediateBolt(_bh);
+                MergeNearbyBolts(_bh);
             }
         }
     }
-    private void UniteFaces(BeamBolting _bh)
+    private void CopyBoltSets(BeamBolting _bh)
     {
         foreach (BoltSet _b in bolts)
         {
@@ -643,7 +643,7 @@ class BeamBolting
     }
         
     //3. помощ
-    private List<Part> GetPartsOtherEnd(BoltSet b)
+    private List<Part> GetBoltedParts(BoltSet b)
     {
         List<Part> lpoe = new List<Part>(){b.PartToBoltTo, b.PartToBeBolted};
         lpoe.AddRange(b.GetOtherParts().ToPartList());
@@ -661,7 +661,7 @@ class BeamBolting
         return origin + dir;
     }
     //4. удалить
-    private void RemoveBoltForSpaceBetweenParts(BeamBolting _bh)
+    private void RemoveOverlappingBolts(BeamBolting _bh)
     {
         List<int> _bDelete = new List<int>();
         for(int i=_bh.bolts.Count-1; i > 0; i--)
@@ -672,8 +672,8 @@ class BeamBolting
                 bool conclusion = _bh.bolts[i].OverlapsWith(_bh.bolts[j],_bh.settings.Tolerance,(_bh.settings.Mode == 2 ? true: false));
                 if(conclusion)
                 {
-                    List<Part> iParts = GetPartsOtherEnd(_bh.bolts[i]);
-                    List<Part> jParts = GetPartsOtherEnd(_bh.bolts[j]);
+                    List<Part> iParts = GetBoltedParts(_bh.bolts[i]);
+                    List<Part> jParts = GetBoltedParts(_bh.bolts[j]);
                     if(iParts.Count > jParts.Count)
                     {
                         _bDelete.Add(j);
@@ -703,7 +703,7 @@ class BeamBolting
         _bh.bolts.RemoveAll(delegate(BoltSet x) { return x == null; });
     }
     //5. создать
-    private void CreateIntermediateBolt(BeamBolting _bh)
+    private void MergeNearbyBolts(BeamBolting _bh)
     {
         bool again = true;
         while(again)
@@ -719,7 +719,7 @@ class BeamBolting
                     {
                         found = true;
                         again = true;
-                        _bh.bolts.Add(CreateNewBolt(_bh, _bh.bolts[i], _bh.bolts[j]));
+                        _bh.bolts.Add(MergeBoltSets(_bh, _bh.bolts[i], _bh.bolts[j]));
                         _bh.bolts[j].DeleteBolt();
                         _bh.bolts[i].DeleteBolt();
                         _bh.bolts.RemoveAt(j);
@@ -744,7 +744,7 @@ class BeamBolting
             if (b.Positions.Count > 1)
             {
                 Point dist = GetBoltDirection(b);
-                List<Part> op = GetPartsOtherEnd(b);
+                List<Part> op = GetBoltedParts(b);
                 foreach (Point p in b.Positions)
                 {
                     b.CreateCopyForBeam(_bh, p, dist, op, ref single);
