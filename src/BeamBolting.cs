@@ -229,7 +229,7 @@ class BeamBolting
         int processed = 0;
         list_bh.ForEach(xx =>
             {
-                xx.SetInsertionInObject(_propertyForHoles);
+                xx.InsertBolts(_propertyForHoles);
                 processed++;
                 xx.settings.AdvanceProgress();
                 string tic = processed.ToString() + " from " + i.ToString();
@@ -762,7 +762,7 @@ class BeamBolting
     /// Each bolt is inserted in its host's coordinate system, because the positions are stored in
     /// local coordinates.
     /// </summary>
-    private void SetInsertionInObject(string _stamp)
+    private void InsertBolts(string _stamp)
     {
         bolts.ForEach(b =>
         {

@@ -72,69 +72,69 @@ internal class PolyBeamBoltUnifier
 
     #region methods
 
-    public static List<List<PolyBeamBoltUnifier>> GroupSimilarBeams(List<PolyBeamBoltUnifier> ojectCloneForActivePPS)
+    public static List<List<PolyBeamBoltUnifier>> GroupSimilarBeams(List<PolyBeamBoltUnifier> beams)
     {
-        var sortedPPS = new List<List<PolyBeamBoltUnifier>>();
+        var groups = new List<List<PolyBeamBoltUnifier>>();
 
         var i = 0;
         // With zero or one beam nothing is grouped, and an empty list is returned.
-        if (ojectCloneForActivePPS.Count > 1)
+        if (beams.Count > 1)
         {
-            ojectCloneForActivePPS.First().Settings.SetTotalSteps(ojectCloneForActivePPS.Count);
+            beams.First().Settings.SetTotalSteps(beams.Count);
 
-            foreach (var P in ojectCloneForActivePPS)
+            foreach (var beam in beams)
             {
                 var added_to_group_cnt = 0;
-                for (var group_cnt = 0; group_cnt < sortedPPS.Count && added_to_group_cnt == 0; group_cnt++)
+                for (var group_cnt = 0; group_cnt < groups.Count && added_to_group_cnt == 0; group_cnt++)
                 {
                     // Each beam is compared only with the first member of each group and joins the
                     // first group that matches. Similarity is not checked between the other
                     // members.
-                    if (P.IsSimilarTo(sortedPPS[group_cnt].First()))
+                    if (beam.IsSimilarTo(groups[group_cnt].First()))
                     {
-                        sortedPPS[group_cnt].Add(P);
+                        groups[group_cnt].Add(beam);
                         added_to_group_cnt = 1;
                     }
                 }
 
                 if (added_to_group_cnt == 0)
                 {
-                    sortedPPS.Add(new List<PolyBeamBoltUnifier> { P });
+                    groups.Add(new List<PolyBeamBoltUnifier> { beam });
                 }
 
                 i = i + 1;
-                P.Settings.AdvanceProgress();
-                var details = i + StringTable.GetString(37142) + ojectCloneForActivePPS.Count;
+                beam.Settings.AdvanceProgress();
+                var details = i + StringTable.GetString(37142) + beams.Count;
                 BeamBolting.SetLabelTextSafe(BeamBolting.StatusLabel, details);
             }
         }
 
         BeamBolting.SetLabelTextSafe(BeamBolting.StatusLabel, string.Empty);
 
-        return sortedPPS;
+        return groups;
     }
 
-    public static void UnifyGroups(List<List<PolyBeamBoltUnifier>> cloneActiveMainPartEditorMod, int i)
+    public static void UnifyGroups(List<List<PolyBeamBoltUnifier>> groups, int total)
     {
-        var cnt = cloneActiveMainPartEditorMod.Count;
+        var cnt = groups.Count;
         if (cnt != 0)
         {
             var j = 0;
-            foreach (var samePPS in cloneActiveMainPartEditorMod)
+            foreach (var group in groups)
             {
                 // Every pair j1 < j2 in a group is unified once. Progress advances once per j1,
                 // not once per pair.
-                if (samePPS.Count > 1)
+                if (group.Count > 1)
                 {
-                    for (var j1 = 0; j1 < samePPS.Count - 1; j1++)
+                    for (var j1 = 0; j1 < group.Count - 1; j1++)
                     {
-                        for (var j2 = j1 + 1; j2 < samePPS.Count; j2++)
+                        for (var j2 = j1 + 1; j2 < group.Count; j2++)
                         {
                             // An exception from one pair is swallowed, so the remaining pairs are
                             // still processed.
                             try
                             {
-                                samePPS[j1].UnifyWith(samePPS[j2]);
+                                group[j1].UnifyWith(group[j2]);
                             }
                             catch (Exception)
                             {
@@ -142,53 +142,53 @@ internal class PolyBeamBoltUnifier
                         }
 
                         j++;
-                        samePPS[j1].Settings.AdvanceProgress();
-                        // i is the total shown after the separator, so callers pass the overall
+                        group[j1].Settings.AdvanceProgress();
+                        // total is shown after the separator, so callers pass the overall
                         // step count.
-                        var details = j + StringTable.GetString(37142) + i;
+                        var details = j + StringTable.GetString(37142) + total;
                         BeamBolting.SetLabelTextSafe(BeamBolting.StatusLabel, details);
                     }
                 }
             }
 
-            var finalSummary = i + StringTable.GetString(37142) + i;
+            var finalSummary = total + StringTable.GetString(37142) + total;
             BeamBolting.SetLabelTextSafe(BeamBolting.StatusLabel, finalSummary);
 
             // This reports the full total, which leaves the progress bar complete even when some
             // steps were not advanced.
-            cloneActiveMainPartEditorMod.First().First().Settings.ReportCurrentProgress();
+            groups.First().First().Settings.ReportCurrentProgress();
         }
     }
 
-    internal static void RunNameUpdate(List<PolyBeamBoltUnifier> ojectCloneForActivePPS, int i, string details)
+    internal static void RunNameUpdate(List<PolyBeamBoltUnifier> beams, int total, string propertyName)
     {
         var cnt = 0;
-        ojectCloneForActivePPS.ForEach(
+        beams.ForEach(
             item =>
             {
-                item.ApplyBoltName(details);
+                item.InsertBolts(propertyName);
                 cnt = cnt + 1;
                 item.Settings.AdvanceProgress();
-                var def = cnt + StringTable.GetString(37142) + i;
-                BeamBolting.SetLabelTextSafe(BeamBolting.StatusLabel, def);
+                var details = cnt + StringTable.GetString(37142) + total;
+                BeamBolting.SetLabelTextSafe(BeamBolting.StatusLabel, details);
             });
     }
 
-    private bool IsSimilarTo(PolyBeamBoltUnifier opp)
+    private bool IsSimilarTo(PolyBeamBoltUnifier other)
     {
         var result = false;
         // The profile string and the contour point count must both match. The shape check runs
         // only when CompareGeometry is on, and it uses this beam's settings.
-        if (Beam.Profile.ProfileString == opp.Beam.Profile.ProfileString)
+        if (Beam.Profile.ProfileString == other.Beam.Profile.ProfileString)
         {
             var sameGeometry = false;
             var contour_points_count = Beam.Contour.ContourPoints.Count;
-            var contour_points_count_of_compared_part = opp.Beam.Contour.ContourPoints.Count;
+            var contour_points_count_of_compared_part = other.Beam.Contour.ContourPoints.Count;
             if (contour_points_count == contour_points_count_of_compared_part)
             {
                 if (Settings.CompareGeometry)
                 {
-                    if (HasSameGeometry(opp))
+                    if (HasSameGeometry(other))
                         sameGeometry = true;
                 }
                 else
@@ -210,13 +210,13 @@ internal class PolyBeamBoltUnifier
     {
         var created = new List<BeamBolting.BoltSet>();
 
-        var partsInter = BeamBolting.MergeBoltParts(first, second);
+        var parts = BeamBolting.MergeBoltParts(first, second);
 
         // The merged set is placed midway between the first positions of the two sets, along the
         // first set's direction.
         var center = Geo.GetCenterPoint3D(first.FirstPosition, second.FirstPosition);
         var extrusionDirection = GetExtrusionDirection(first);
-        first.CreateCopyForPoly(other, center, extrusionDirection, partsInter, ref created);
+        first.CreateCopyForPoly(other, center, extrusionDirection, parts, ref created);
 
         // Only the first created set is returned.
         return created.First();
@@ -245,7 +245,7 @@ internal class PolyBeamBoltUnifier
     {
         foreach (var holeGroup in BoltGroups)
         {
-            var toPro = new List<BeamBolting.BoltSet>();
+            var created = new List<BeamBolting.BoltSet>();
             BeamBolting.BoltSet newHoleGroup;
             // A set with several positions is cloned whole. A single-position set is recreated at
             // its point on the other beam.
@@ -257,10 +257,10 @@ internal class PolyBeamBoltUnifier
             else
             {
                 var extrusionDirection = GetExtrusionDirection(holeGroup);
-                var pointUse = holeGroup.Positions[0];
+                var point = holeGroup.Positions[0];
 
-                holeGroup.CreateCopyForPoly(other, pointUse, extrusionDirection, null, ref toPro);
-                newHoleGroup = toPro[0];
+                holeGroup.CreateCopyForPoly(other, point, extrusionDirection, null, ref created);
+                newHoleGroup = created[0];
             }
 
             #region set cloned HoleGroup
@@ -338,26 +338,26 @@ internal class PolyBeamBoltUnifier
             {
                 //find existing holes 
                 var otherHolepoints = new List<Point>();
-                foreach (var otherHolegroups in other.BoltGroups)
+                foreach (var otherHoleGroup in other.BoltGroups)
                 {
-                    foreach (var otherholePoint in otherHolegroups.Positions)
+                    foreach (var otherholePoint in otherHoleGroup.Positions)
                     {
                         otherHolepoints.Add(otherholePoint);
                     }
                 }
 
-                foreach (var thisootherHoleGroup in BoltGroups)
+                foreach (var holeGroup in BoltGroups)
                 {
-                    var extrusionDirection = GetExtrusionDirection(thisootherHoleGroup);
+                    var extrusionDirection = GetExtrusionDirection(holeGroup);
 
-                    foreach (var hole in thisootherHoleGroup.Positions)
+                    foreach (var hole in holeGroup.Positions)
                     {
                         // Matching uses Compare3D against every existing hole point, so a point
                         // present in any set of the other beam is not duplicated.
                         if (ContainsPoint(hole, otherHolepoints))
                             continue;
 
-                        thisootherHoleGroup.CreateBoltForPolyBeam(hole, other, extrusionDirection);
+                        holeGroup.CreateBoltForPolyBeam(hole, other, extrusionDirection);
                     }
                 }
             }
@@ -380,9 +380,9 @@ internal class PolyBeamBoltUnifier
 
     private List<Part> GetBoltedParts(BeamBolting.BoltSet holeGroup)
     {
-        var toPro = new List<Part> { holeGroup.PartToBoltTo, holeGroup.PartToBeBolted };
-        toPro.AddRange(holeGroup.GetOtherParts().ToPartList());
-        return toPro;
+        var parts = new List<Part> { holeGroup.PartToBoltTo, holeGroup.PartToBeBolted };
+        parts.AddRange(holeGroup.GetOtherParts().ToPartList());
+        return parts;
     }
 
     private Point GetExtrusionDirection(BeamBolting.BoltSet holeGroup)
@@ -397,7 +397,7 @@ internal class PolyBeamBoltUnifier
 
     private void RemoveOverlappingBolts(PolyBeamBoltUnifier other)
     {
-        var list = new List<int>();
+        var toRemove = new List<int>();
         var index1 = other.BoltGroups.Count - 1;
         // Each pair is tested once, with index2 < index1. Indices to drop are only collected here
         // and removed after both loops, so the indices stay valid while scanning.
@@ -407,21 +407,21 @@ internal class PolyBeamBoltUnifier
             while (index2 > -1)
             {
                 // In Mode 2, a flag changes how OverlapsWith tests overlap.
-                var flag = other.BoltGroups[index1].OverlapsWith(other.BoltGroups[index2], other.Settings.Tolerance, other.Settings.Mode == 2);
-                if (flag)
+                var overlaps = other.BoltGroups[index1].OverlapsWith(other.BoltGroups[index2], other.Settings.Tolerance, other.Settings.Mode == 2);
+                if (overlaps)
                 {
-                    var allxList = GetBoltedParts(other.BoltGroups[index1]);
-                    var alistxList = GetBoltedParts(other.BoltGroups[index2]);
+                    var index1Parts = GetBoltedParts(other.BoltGroups[index1]);
+                    var index2Parts = GetBoltedParts(other.BoltGroups[index2]);
                     // The set that bolts more parts is kept. On a tie, a set that is not yet in
                     // the model is dropped. If both already exist, both are kept.
-                    if (allxList.Count > alistxList.Count)
-                        list.Add(index2);
-                    else if (alistxList.Count > allxList.Count)
-                        list.Add(index1);
+                    if (index1Parts.Count > index2Parts.Count)
+                        toRemove.Add(index2);
+                    else if (index2Parts.Count > index1Parts.Count)
+                        toRemove.Add(index1);
                     else if (other.BoltGroups[index2].IsExisting == false)
-                        list.Add(index2);
+                        toRemove.Add(index2);
                     else if (other.BoltGroups[index1].IsExisting == false)
-                        list.Add(index1);
+                        toRemove.Add(index1);
                 }
 
                 --index2;
@@ -432,8 +432,8 @@ internal class PolyBeamBoltUnifier
 
         // The same index can be collected from several pairs, hence Distinct. Slots are nulled
         // first and removed afterwards so that earlier indices do not shift.
-        foreach (var pointUse in list.Distinct().ToList())
-            other.BoltGroups[pointUse] = null;
+        foreach (var index in toRemove.Distinct().ToList())
+            other.BoltGroups[index] = null;
         other.BoltGroups.RemoveAll(item => item == null);
     }
 
@@ -441,7 +441,7 @@ internal class PolyBeamBoltUnifier
     {
         var result = true;
         // Passes repeat until a whole pass merges nothing. The merged set is appended at the end,
-        // so it is compared again later in the same pass.
+        // so it is compared result later in the same pass.
         while (result)
         {
             result = false;
@@ -498,12 +498,12 @@ internal class PolyBeamBoltUnifier
         return result;
     }
 
-    private void ApplyBoltName(string name)
+    private void InsertBolts(string name)
     {
-        BoltGroups.ForEach(boltSet => ManipulateHGs(boltSet, name));
+        BoltGroups.ForEach(boltSet => InsertBoltSet(boltSet, name));
     }
 
-    private void ManipulateHGs(BeamBolting.BoltSet obj, string name)
+    private void InsertBoltSet(BeamBolting.BoltSet obj, string name)
     {
         var setPlane = new SetPlane(new Model());
         // The bolt is inserted in its own coordinate system, and the plane is ended afterwards.
@@ -522,7 +522,7 @@ internal class PolyBeamBoltUnifier
 
     private void SplitBoltSets(PolyBeamBoltUnifier other)
     {
-        var zeroCloneHoleGroupList = new List<BeamBolting.BoltSet>(other.BoltGroups.Count);
+        var singleSets = new List<BeamBolting.BoltSet>(other.BoltGroups.Count);
         foreach (var holeGroup in other.BoltGroups)
         {
             var num = holeGroup.Positions.Count;
@@ -531,18 +531,18 @@ internal class PolyBeamBoltUnifier
             if (num > 1)
             {
                 var extrusionDirection = GetExtrusionDirection(holeGroup);
-                var partsInter = GetBoltedParts(holeGroup);
-                foreach (var pointUse in holeGroup.Positions)
-                    holeGroup.CreateCopyForPoly(other, pointUse, extrusionDirection, partsInter, ref zeroCloneHoleGroupList);
+                var parts = GetBoltedParts(holeGroup);
+                foreach (var point in holeGroup.Positions)
+                    holeGroup.CreateCopyForPoly(other, point, extrusionDirection, parts, ref singleSets);
                 holeGroup.DeleteBolt();
             }
             else
             {
-                zeroCloneHoleGroupList.Add(holeGroup);
+                singleSets.Add(holeGroup);
             }
         }
         // The list is replaced only after the loop, because the loop enumerates the old list.
-        other.BoltGroups = zeroCloneHoleGroupList;
+        other.BoltGroups = singleSets;
     }
 
     private void AddToList(List<Point> list)
