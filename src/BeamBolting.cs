@@ -51,8 +51,7 @@ class BeamBolting
         //
         // приведение координат
         //
-        CoordinateSystem cs = new CoordinateSystem();
-        cs = bm.GetCoordinateSystem();
+        CoordinateSystem cs = bm.GetCoordinateSystem();
         // The origin is moved to the first centre-line point so that points taken from matching
         // beams line up in the same local frame regardless of where each beam sits in the model.
         cs.Origin = bm.GetCenterLine(true).ToPointList()[0];
@@ -78,8 +77,7 @@ class BeamBolting
             if (moe.Current.Identifier.ID == 0) continue;
             // Bolts read from the model are flagged as existing, so InsertBolt never re-inserts
             // them and SelectBolt can select them.
-            BoltSet tmp = new BoltSet(bm, moe.Current as BoltGroup, true);
-            bolts.Add(tmp);
+            bolts.Add(new BoltSet(bm, moe.Current as BoltGroup, true));
         }
         sp.End();
     }
@@ -642,7 +640,6 @@ class BeamBolting
         }
     }
         
-    //3. помощ
     private List<Part> GetBoltedParts(BoltSet b)
     {
         List<Part> lpoe = new List<Part>(){b.PartToBoltTo, b.PartToBeBolted};
@@ -660,7 +657,6 @@ class BeamBolting
         dir.Normalize(10);
         return origin + dir;
     }
-    //4. удалить
     private void RemoveOverlappingBolts(BeamBolting _bh)
     {
         List<int> _bDelete = new List<int>();
@@ -669,7 +665,7 @@ class BeamBolting
             for(int j=i-1; j > -1; j--)
             {
                 // Mode 2 also counts positions within Tolerance as an overlap.
-                bool conclusion = _bh.bolts[i].OverlapsWith(_bh.bolts[j],_bh.settings.Tolerance,(_bh.settings.Mode == 2 ? true: false));
+                bool conclusion = _bh.bolts[i].OverlapsWith(_bh.bolts[j],_bh.settings.Tolerance,_bh.settings.Mode == 2);
                 if(conclusion)
                 {
                     List<Part> iParts = GetBoltedParts(_bh.bolts[i]);
@@ -702,7 +698,6 @@ class BeamBolting
         }
         _bh.bolts.RemoveAll(delegate(BoltSet x) { return x == null; });
     }
-    //5. создать
     private void MergeNearbyBolts(BeamBolting _bh)
     {
         bool again = true;

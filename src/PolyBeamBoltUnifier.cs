@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using cs_net_lib.Extensions;
@@ -17,7 +16,7 @@ internal class PolyBeamBoltUnifier
 
     #endregion
 
-    #region cunstructors
+    #region constructors
 
     public PolyBeamBoltUnifier(PolyBeam part, UnifySettings ownSetup)
     {
@@ -48,11 +47,10 @@ internal class PolyBeamBoltUnifier
         {
             if (!(enumerator.Current is BoltGroup)) continue;
             // Bolt groups with identifier 0 are skipped and never take part in unifying.
-            if (((BoltGroup)enumerator.Current).Identifier.ID == 0)
+            if (enumerator.Current.Identifier.ID == 0)
                 continue;
 
-            var new_hole_group = new BeamBolting.BoltSet(Beam, (BoltGroup)enumerator.Current, true);
-            BoltGroups.Add(new_hole_group);
+            BoltGroups.Add(new BeamBolting.BoltSet(Beam, (BoltGroup)enumerator.Current, true));
         }
 
         // The work plane is ended only after all faces and bolts have been read in the plane set
@@ -116,8 +114,7 @@ internal class PolyBeamBoltUnifier
 
     public static void UnifyGroups(List<List<PolyBeamBoltUnifier>> groups, int total)
     {
-        var cnt = groups.Count;
-        if (cnt != 0)
+        if (groups.Count != 0)
         {
             var j = 0;
             foreach (var group in groups)
@@ -299,14 +296,9 @@ internal class PolyBeamBoltUnifier
             if (newHoleGroup.OtherPartsToBolt.Count > 0)
             {
                 var all = new List<Part>();
-                var alistStandard = new ArrayList() { newHoleGroup.GetOtherParts() };
-                foreach (var itemS in alistStandard)
+                foreach (Part part in newHoleGroup.GetOtherParts())
                 {
-                    var listStandard = (ArrayList)itemS;
-                    foreach (Part part in listStandard)
-                    {
-                        all.Add(part);
-                    }
+                    all.Add(part);
                 }
 
                 foreach (var part in all)
@@ -324,13 +316,11 @@ internal class PolyBeamBoltUnifier
 
     private void TransferBoltsTo(PolyBeamBoltUnifier other)
     {
-        var cnt = BoltGroups.Count;
-        if (cnt != 0)
+        if (BoltGroups.Count != 0)
         {
-            var count = other.BoltGroups.Count;
             // A beam without holes receives whole copies of the sets. Otherwise only the hole
             // points it lacks are added, one bolt per point.
-            if (count == 0)
+            if (other.BoltGroups.Count == 0)
             {
                 CopyBoltSets(other);
             }
@@ -390,9 +380,9 @@ internal class PolyBeamBoltUnifier
         Point point1 = new Point(0.0, 0.0, 0.0);
         // The direction from the first to the second bolt position is scaled to length 10 and
         // returned as a point. For example, (0,0,0)→(0,0,50) gives (0,0,10).
-        Point toProcess = new Vector(holeGroup.SecondPosition - holeGroup.FirstPosition);
-        ((Vector)toProcess).Normalize(10.0);
-        return point1 + (Point)toProcess;
+        var direction = new Vector(holeGroup.SecondPosition - holeGroup.FirstPosition);
+        direction.Normalize(10.0);
+        return point1 + direction;
     }
 
     private void RemoveOverlappingBolts(PolyBeamBoltUnifier other)

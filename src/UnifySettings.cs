@@ -19,7 +19,7 @@ internal class UnifySettings
 
     #endregion
 
-    #region cunstructors
+    #region constructors
 
     public UnifySettings(MainWindow window)
     {
