@@ -417,19 +417,19 @@ class BeamBolting
         return Compare.LE(Math.Round(Geo.GetDistanceBeetveenTwoPoints3D(a,b),2), t);
     }
     /// <summary>
-    /// Leaves f unchanged when no other non-null point exists.
+    /// Leaves nearest unchanged when no other non-null point exists.
     /// </summary>
-    private static void FindNearestPointIndex(Point _cp, List<Point> points, int last_index, ref int f)
+    private static void FindNearestPointIndex(Point _cp, List<Point> points, int skipIndex, ref int nearest)
     {
         double d_min = Double.MaxValue;
         for (int k = points.Count - 1; k >= 0; k--)
-        if (k != last_index && points[k] != null)
+        if (k != skipIndex && points[k] != null)
         {
             double d = Geo.GetDistanceBeetveenTwoPoints3D(_cp, points[k]);
             if (d < d_min)
             {
                 d_min = d;
-                f=k;
+                nearest=k;
             }
         }
     }

@@ -93,11 +93,11 @@ internal class UnifySettings
     /// <summary>
     /// This sets up the window's progress range and restarts counting from zero.
     /// </summary>
-    public void SetTotalSteps(int i)
+    public void SetTotalSteps(int steps)
     {
-        window.SetUpReportProgress(i);
+        window.SetUpReportProgress(steps);
         currentStep = 0;
-        totalSteps = i;
+        totalSteps = steps;
     }
 
     #endregion
