@@ -295,13 +295,8 @@ internal class PolyBeamBoltUnifier
             // the copy binds only other.Beam.
             if (newHoleGroup.OtherPartsToBolt.Count > 0)
             {
-                var all = new List<Part>();
-                foreach (Part part in newHoleGroup.GetOtherParts())
-                {
-                    all.Add(part);
-                }
-
-                foreach (var part in all)
+                // A copy, so that removing parts does not change the list being walked.
+                foreach (var part in newHoleGroup.GetOtherParts().ToPartList())
                 {
                     newHoleGroup.RemoveOtherPart(part);
                 }
